@@ -1,0 +1,13 @@
+using System;
+
+namespace Backup.Api
+{
+	public class FileToLargeException : Exception
+	{
+		public FileToLargeException(string filename)
+			: base(filename)
+		{
+
+		}
+	}
+}
