@@ -91,7 +91,7 @@ namespace Backup.Api
 		/// <param name="threadCount">Number of worker threads. (large number mean faster, but more memory)</param>
 		public void AddFiles(BackupFile[] files, int threadCount = 3)
 		{
-			StatusHandler status = new StatusHandler(new TimeSpan());
+			StatusHandler status = new StatusHandler(TimeSpan.FromSeconds(1));
 			this.AddFiles(files, status, threadCount);
 		}
 

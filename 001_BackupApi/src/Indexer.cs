@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using SQLWrapper;
 
 namespace Backup.Api
 {
@@ -843,7 +844,7 @@ namespace Backup.Api
                 {
                     BackupPart ret = new BackupPart();
                     ret.SetId(e.GetInt32(e.GetOrdinal("saveset_id")));
-                    ret.SetTimeStamp(e.GetDateTime(e.GetOrdinal("saveset_updated")));
+                    ret.SetCreated(e.GetDateTime(e.GetOrdinal("saveset_updated")));
                     return ret;
                 }).ToList();
             }
@@ -867,12 +868,12 @@ namespace Backup.Api
         }
 
         /// <summary>
-        /// Directory and file name are joined exactly as stored, with no separator added. The
-        /// result is used as both Path and Name.
+        /// Directory and file name are joined with Path.Combine. The result is used as both Path
+        /// and Name.
         /// </summary>
         private object createApiFile(IDataReader e)
         {
-            string path = string.Format("{0}{1}", e.GetString(e.GetOrdinal("directory")), e.GetString(e.GetOrdinal("file_name")));
+            string path = Path.Combine(e.GetString(e.GetOrdinal("directory")), e.GetString(e.GetOrdinal("file_name")));
             ApiFile file = new ApiFile();
             file.SetIndexer(this);
             file.Id = e.GetInt64(e.GetOrdinal("file_id"));
@@ -885,7 +886,7 @@ namespace Backup.Api
 
         private object createIdDicReader(IDataReader e)
         {
-            string path = string.Format("{0}{1}", e.GetString(e.GetOrdinal("directory")), e.GetString(e.GetOrdinal("file_name")));
+            string path = Path.Combine(e.GetString(e.GetOrdinal("directory")), e.GetString(e.GetOrdinal("file_name")));
             KeyValuePair<int, long> kp = new KeyValuePair<int, long>(path.GetHashCode(), e.GetInt64(e.GetOrdinal("file_id")));
             return kp;
         }
