@@ -38,7 +38,7 @@ namespace Backup.Api
 			{
 
 
-				this.Index = Indexer.OpenIndex(filename, false, null);
+				this.Index = Indexer.OpenIndex(filename, false, password);
 
 				try
 				{

@@ -267,7 +267,7 @@ namespace Backup.Api
         private void CheckBackupInError()
         {
 
-            if (m_exception != null && m_errorReported)
+            if (m_exception != null && !m_errorReported)
             {
                 m_errorReported = true;
                 throw m_exception;
@@ -551,13 +551,13 @@ namespace Backup.Api
 		{
 			using (AutoResetEvent areForStartPoint = new AutoResetEvent(false))
 			{
+				CheckBackupInError();
 				lock (m_workerLock)
 				{
 					m_workerCount++;
 				}
 				m_flushing = true;
 				m_flushGate.WaitOne();
-				CheckBackupInError();
 						
 					ThreadPool.QueueUserWorkItem(o =>
 					{
