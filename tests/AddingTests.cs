@@ -72,6 +72,14 @@ namespace Tests
 
                 var thrown = Assert.ThrowsAny<Exception>(() => backuper.AddFiles(new[] { BackupFile.Create(source) }));
                 Assert.Same(backuper.WriteException, thrown);
+
+                Exception reported = null;
+                var status = new StatusHandler(TimeSpan.FromSeconds(1));
+                var finished = new ManualResetEvent(false);
+                status.Finnish += (sender, value, count) => finished.Set();
+                backuper.AddFilesAsync(new[] { BackupFile.Create(source) }, status, errorHandler: (sender, e) => reported = e);
+                Assert.True(finished.WaitOne(30000));
+                Assert.Same(backuper.WriteException, reported);
                 Assert.Throws<IOException>(() => backuper.Dispose());
             }
         }

@@ -52,6 +52,7 @@ namespace Tests
                     var dictionary = index.GetIncrementalFilesInDictionary();
                     Assert.Equal(3, dictionary.Count);
                     Assert.Equal(index.GetFiles(parts[0]).Single(f => f.Path == kept).Id, dictionary[kept.GetHashCode()]);
+                    Assert.Equal(deletedId, index.GetIncrementalFilesInDictionary(parts[0])[deleted.GetHashCode()]);
                     Assert.Equal(new[] { changed, kept, nested }, index.GetBaseFiles().Select(f => f.Path).OrderBy(p => p));
                     Assert.Equal(new[] { changed, kept }, index.GetFilesInPath(src).Select(f => f.Path).OrderBy(p => p));
                     Assert.Equal(new[] { Path.Combine(src, "sub") }, index.GetDirsInPath(src + "%"));

@@ -52,6 +52,22 @@ namespace Tests
         }
 
         [Fact]
+        public void PasswordsOfEqualLengthEncryptDifferently()
+        {
+            string other = Path.Combine(_dir.Root, "other.bak");
+            using (var backuper = Backuper.Create(other, "sekret"))
+                backuper.AddFiles(new[] { BackupFile.Create(_source) });
+
+            Assert.NotEqual(Blocks(_archive), Blocks(other));
+        }
+
+        private static byte[] Blocks(string archive)
+        {
+            byte[] all = File.ReadAllBytes(archive);
+            return all.Skip(9).Take((int)BitConverter.ToInt64(all, 1) - 9).ToArray();
+        }
+
+        [Fact]
         public void OpeningWithItsPasswordNeedsNoHandler()
         {
             using (var backuper = Backuper.Open(_archive, "secret"))

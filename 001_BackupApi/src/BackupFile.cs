@@ -51,7 +51,7 @@ namespace Backup.Api
 				}
 				catch (ArgumentOutOfRangeException)
 				{
-					result.LastWriteTimeUtc = DateTime.Now;
+					result.LastWriteTimeUtc = DateTime.UtcNow;
 				}
 
 			}

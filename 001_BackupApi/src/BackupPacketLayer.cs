@@ -48,7 +48,7 @@ namespace Backup.Api
 				}
 				catch(IOException io)
 				{
-					
+					this.Index.Dispose();
 					throw new BackupInUseException(filename,io);
 				}
 

@@ -110,9 +110,10 @@ namespace Backup.Api
 				{
 					AddFiles(files, status, threadCount);
 				}
-				catch (Exception)
+				catch (Exception e)
 				{
-
+					if (errorHandler != null)
+						errorHandler(this, e);
 					status.Complete();
 				}
 			});
@@ -150,7 +151,7 @@ namespace Backup.Api
                     if (!cancelAll)
                     {
                         this.AddFile(file);
-                        status.SetValue(status.Value + 1);
+                        lock (status) status.SetValue(status.Value + 1);
                     }
                 });
 	BeginFlush();
@@ -492,7 +493,7 @@ namespace Backup.Api
                             {
                                 if (m_aes == null)
                                 {
-                                    m_aes = new PasswordCipher((byte)this.Index.Password.Length);
+                                    m_aes = new PasswordCipher(this.Index.Password);
                                 }
                             }
                         }

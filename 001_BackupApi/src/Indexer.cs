@@ -498,7 +498,8 @@ namespace Backup.Api
             {
                 cmd.Parameters.Add("@count", DbType.Int32).Value = count;
                 cmd.Parameters.Add("@id", DbType.Int64).Value = fileId;
-                _wrapper.Exec(cmd);
+                lock (_transactionLocker)
+                    _wrapper.Exec(cmd);
             }
         }
 
@@ -540,7 +541,8 @@ namespace Backup.Api
                 cmd.Parameters.Add("@savesetid", DbType.Int64).Value = _currentSavesetId;
                 cmd.Parameters.Add("@fileid", DbType.Int64).Value = fileId;
 
-                _wrapper.Exec(cmd);
+                lock (_transactionLocker)
+                    _wrapper.Exec(cmd);
             }
         }
 
@@ -781,9 +783,10 @@ namespace Backup.Api
             List<ApiFile> list = new List<ApiFile>();
             _wrapper.Exec<ApiFile>(cmd, delegate(IDataReader e)
             {
+                if (deletedIds.IndexOf(e.GetInt64(e.GetOrdinal("file_id"))) != -1)
+                    return null;
                 ApiFile f = (ApiFile)createApiFile(e);
-                if (deletedIds.IndexOf(f.Id) == -1)
-                    list.Add(f);
+                list.Add(f);
                 return f;
             });
             return list;
@@ -796,15 +799,15 @@ namespace Backup.Api
         /// </summary>
         public Dictionary<int, long> GetIncrementalFilesInDictionary(BackupPart endPart = null)
         {
-            var deletedIds = GetDeleteIds(null);
+            var deletedIds = GetDeleteIds(endPart);
 
-            var cmd = incrementalFilesCommand(null);
+            var cmd = incrementalFilesCommand(endPart);
             Dictionary<int, long> d = new Dictionary<int, long>();
             _wrapper.Exec(cmd, delegate(IDataReader e)
             {
-                KeyValuePair<int, long> idd = (KeyValuePair<int, long>)createIdDicReader(e);
-                if (deletedIds.IndexOf(idd.Value) == -1)
+                if (deletedIds.IndexOf(e.GetInt64(e.GetOrdinal("file_id"))) == -1)
                 {
+                    KeyValuePair<int, long> idd = (KeyValuePair<int, long>)createIdDicReader(e);
                     try
                     {
                         d.Add(idd.Key, idd.Value);

@@ -1,20 +1,22 @@
 using System.Security.Cryptography;
+using System.Text;
 
 namespace Backup.Api
 {
     /// <summary>
-    /// AES over the blocks of a password-protected backup, with key and IV derived from one byte.
+    /// AES over the blocks of a password-protected backup; key and IV are hashes of the password.
     /// </summary>
     public class PasswordCipher : IByteCodec
     {
         private readonly Aes _aes = Aes.Create();
 
-        public PasswordCipher(byte key)
+        public PasswordCipher(string password)
         {
+            byte[] key = Encoding.UTF8.GetBytes(password);
             using (var sha = SHA256.Create())
-                _aes.Key = sha.ComputeHash(new byte[] { key });
+                _aes.Key = sha.ComputeHash(key);
             using (var md5 = MD5.Create())
-                _aes.IV = md5.ComputeHash(new byte[] { key });
+                _aes.IV = md5.ComputeHash(key);
         }
 
         public byte[] Encode(byte[] data)

@@ -79,8 +79,11 @@ namespace Backup.Api {
                 }
             }
             if(doWait && !_isDisposed) {
-                if(_mre.WaitOne() && !_isDisposed) {
-                    rtn=WaitDequeue(out e);
+                try {
+                    if(_mre.WaitOne() && !_isDisposed) {
+                        rtn=WaitDequeue(out e);
+                    }
+                } catch(ObjectDisposedException) {
                 }
             }
             return rtn;

@@ -121,7 +121,7 @@ namespace Backup.Api {
                         lock(_notRestoredSync)
                             NotRestored.Add(new KeyValuePair<String, Exception>(path, new IOException(String.Format("The path {0} is outside of {1}", path, toPath))));
                     }
-                    status.SetValue(status.Value+1);
+                    lock(status) status.SetValue(status.Value+1);
                 }
             });
             status.Complete();
@@ -150,7 +150,7 @@ namespace Backup.Api {
                             if(_passwordCipher==null)
                                 lock(_backupStreamSync)
                                     if(_passwordCipher==null)
-                                        _passwordCipher=new PasswordCipher((Byte)Index.Password.Length);
+                                        _passwordCipher=new PasswordCipher(Index.Password);
 
                             data=_passwordCipher.Decode(data);
                         }
