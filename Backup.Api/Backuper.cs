@@ -65,7 +65,7 @@ namespace Backup.Api
         }
  
 
-        private static long DEFAULT_BLOCK_SIZE = 67108864L;
+        private static long WRITE_BUFFER_SIZE = 67108864L;
 
  
 
@@ -192,7 +192,7 @@ namespace Backup.Api
 					try
 					{
 						Exception workerException = null;
-						Parallel.For(0, threadCount, po =>
+						Parallel.For(0, threadCount, worker =>
 						{
 							try
 							{
@@ -238,9 +238,9 @@ namespace Backup.Api
 		}
         
 
-        byte[] m_wbuffer = new byte[DEFAULT_BLOCK_SIZE];
+        byte[] m_wbuffer = new byte[WRITE_BUFFER_SIZE];
         int m_wbufferOffset = 0;
-        List<PendingPart> m_bfiList = new List<PendingPart>();
+        List<PendingPart> m_pendingParts = new List<PendingPart>();
         object m_writeLock = new object();
         object m_indexLock = new object();
         object packetWriteLock = new object();
@@ -256,13 +256,10 @@ namespace Backup.Api
 		{
 			lock (packetWriteLock)
 			{
-				var buffer = m_wbuffer;
-				int offset = m_wbufferOffset;
-				var bfilist = m_bfiList;
-				flush(buffer, offset, bfilist);
-				m_wbuffer = new byte[DEFAULT_BLOCK_SIZE];
+				flush(m_wbuffer, m_wbufferOffset, m_pendingParts);
+				m_wbuffer = new byte[WRITE_BUFFER_SIZE];
 				m_wbufferOffset = 0;
-				m_bfiList = new List<PendingPart>();
+				m_pendingParts = new List<PendingPart>();
 			}
 		}
         private void CheckBackupInError()
@@ -293,7 +290,7 @@ namespace Backup.Api
                     int totalParts = 0;
                     if (file.Length != 0)
                     {
-                        totalParts = ((int)((float)file.Length / (float)Constants.MaxBlockSize)) + 1;
+                        totalParts = ((int)((float)file.Length / Constants.MaxBlockSize)) + 1;
                         createParts = true;
                         ICompression compressionMethod = null;
 
@@ -375,7 +372,6 @@ namespace Backup.Api
                                 partCount += 1;
                                 append(file.Id, this.BackupStream, data, data.Length, compressionMode);
 
-                                data = null;
                                 data = getBlock(stream, compressionMethod, out compressed);
                              
                            
@@ -457,7 +453,6 @@ namespace Backup.Api
                     {
                         byte[] temp = new byte[readen];
                         Buffer.BlockCopy(uncompressedStreamData, 0, temp, 0, readen);
-                        uncompressedStreamData = null;
                         uncompressedStreamData = temp;
                     }
                     #endregion
@@ -530,25 +525,24 @@ namespace Backup.Api
 			{
 				if (m_wbufferOffset + length > m_wbuffer.Length)
 				{
-					int offset = m_wbufferOffset;
-					flush(m_wbuffer, offset, m_bfiList);
-					m_wbuffer = new byte[DEFAULT_BLOCK_SIZE];
+					flush(m_wbuffer, m_wbufferOffset, m_pendingParts);
+					m_wbuffer = new byte[WRITE_BUFFER_SIZE];
 					m_wbufferOffset = 0;
-					m_bfiList = new List<PendingPart>();
+					m_pendingParts = new List<PendingPart>();
 				}
 				Buffer.BlockCopy(data, 0, m_wbuffer, m_wbufferOffset, length);
 				PendingPart part = new PendingPart();
 				part.SetFileId(fileId);
 				part.SetStartPosition(m_wbufferOffset);
-				part.SetEndPosition(length);
+				part.SetLength(length);
 				part.SetCompression(compression);
-				m_bfiList.Add(part);
+				m_pendingParts.Add(part);
 				m_wbufferOffset += length;
 			}
 			data = null;
 		}
 
-		private void flush(byte[] buffer,int lenght,List<PendingPart> bfilist)
+		private void flush(byte[] buffer,int lenght,List<PendingPart> pendingParts)
 		{
 			using (AutoResetEvent areForStartPoint = new AutoResetEvent(false))
 			{
@@ -573,10 +567,10 @@ namespace Backup.Api
 								startpos = BackupStream.Position;
 								BackupStream.Write(buffer, 0, lenght);
 								m_flushing = false;
-								foreach (PendingPart bfi in bfilist)
+								foreach (PendingPart part in pendingParts)
 								{
-									long startPosition = startpos + bfi.GetStartPosition();
-									Index.AddFileParts(bfi.GetFileId(), startPosition, startPosition + bfi.GetEndPosition(), bfi.GetCompression());
+									long startPosition = startpos + part.GetStartPosition();
+									Index.AddFileParts(part.GetFileId(), startPosition, startPosition + part.GetLength(), part.GetCompression());
 								}
 							}
 							catch (Exception e)
@@ -618,15 +612,14 @@ namespace Backup.Api
 
                
 
-                bool kolla;
-                kolla = true;
-                while (kolla)
+                bool waiting = true;
+                while (waiting)
                 {
                     lock (this.m_workerLock)
                     {
                         if (this.m_workerCount == 0)
                         {
-                            kolla = false;
+                            waiting = false;
                         }
                     }
                 }
@@ -658,7 +651,7 @@ namespace Backup.Api
 		{
 			private long m_fileId;
 			private long m_startPosition;
-			private long m_endPosition;
+			private long m_length;
 			private CompressionMode m_compression;
 
 			public long GetFileId() { return m_fileId; }
@@ -667,8 +660,8 @@ namespace Backup.Api
 			public long GetStartPosition() { return m_startPosition; }
 			public void SetStartPosition(long value) { m_startPosition = value; }
 
-			public long GetEndPosition() { return m_endPosition; }
-			public void SetEndPosition(long value) { m_endPosition = value; }
+			public long GetLength() { return m_length; }
+			public void SetLength(long value) { m_length = value; }
 
 			public CompressionMode GetCompression() { return m_compression; }
 			public void SetCompression(CompressionMode value) { m_compression = value; }
