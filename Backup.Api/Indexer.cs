@@ -572,15 +572,14 @@ namespace Backup.Api
 
         public FilePart[] GetFileParts(long fileId)
         {
-            long i = fileId;
             using(var cmd = new SQLiteCommand("SELECT * FROM file_parts WHERE file_id = @id ORDER BY start_pos"))
             {
-                cmd.Parameters.Add("@id", DbType.Int64).Value = i;
+                cmd.Parameters.Add("@id", DbType.Int64).Value = fileId;
                 return _wrapper.Exec<FilePart>(cmd, delegate(IDataReader e)
                 {
                     return new FilePart()
                     {
-                        FileId = i,
+                        FileId = fileId,
                         StartPosition = e.GetInt64(e.GetOrdinal("start_pos")),
                         EndPosition = e.GetInt64(e.GetOrdinal("end_pos")),
                         Compression = (CompressionMode)e.GetInt16(e.GetOrdinal("compression"))
@@ -596,10 +595,6 @@ namespace Backup.Api
         /// </summary>
         public void AddFileParts(long id, long start, long end, CompressionMode compression)
         {
-            long i = id;
-            long s = start;
-            long en = end;
-
             using (var e = new AutoResetEvent(false))
             {
                 // 'mode' needs type 'short' for parameters
@@ -615,9 +610,9 @@ namespace Backup.Api
                     // file_parts instead of failing.
                     using(var cmd = new SQLiteCommand("REPLACE INTO file_parts (file_id, start_pos, end_pos, compression, saveset_id) VALUES (@fileid, @start, @end, @compression, @savesetid)"))
                     {
-                         cmd.Parameters.Add("@fileid", DbType.Int64).Value = i;
-                         cmd.Parameters.Add("@start", DbType.Int64).Value = s;
-                         cmd.Parameters.Add("@end", DbType.Int64).Value = en;
+                         cmd.Parameters.Add("@fileid", DbType.Int64).Value = id;
+                         cmd.Parameters.Add("@start", DbType.Int64).Value = start;
+                         cmd.Parameters.Add("@end", DbType.Int64).Value = end;
                          cmd.Parameters.Add("@compression", DbType.Int16).Value = mode;
                          cmd.Parameters.Add("@savesetid", DbType.Int64).Value = _currentSavesetId;
 
@@ -693,7 +688,7 @@ namespace Backup.Api
 
                 _wrapper.Exec<ApiFile>(cmd, delegate(IDataReader e)
                 {
-                    ApiFile file = (ApiFile)createApiFile(e);
+                    ApiFile file = createApiFile(e);
 
                     if (deletedIds.IndexOf(file.Id) == -1 && !list.Where(x => x.Name.ToLower() == file.Name.ToLower()).Any())
                         list.Add(file);
@@ -752,7 +747,7 @@ namespace Backup.Api
             {
                 _wrapper.Exec<ApiFile>(cmd, delegate(IDataReader e)
                 {
-                    ApiFile file = (ApiFile)createApiFile(e);
+                    ApiFile file = createApiFile(e);
                     if (deletedIds.IndexOf(file.Id) == -1 && !files.Where(x => x.Name.ToLower() == file.Name.ToLower()).Any())
                         files.Add(file);
                     return file;
@@ -785,7 +780,7 @@ namespace Backup.Api
             {
                 if (deletedIds.IndexOf(e.GetInt64(e.GetOrdinal("file_id"))) != -1)
                     return null;
-                ApiFile f = (ApiFile)createApiFile(e);
+                ApiFile f = createApiFile(e);
                 list.Add(f);
                 return f;
             });
@@ -807,7 +802,7 @@ namespace Backup.Api
             {
                 if (deletedIds.IndexOf(e.GetInt64(e.GetOrdinal("file_id"))) == -1)
                 {
-                    KeyValuePair<int, long> idd = (KeyValuePair<int, long>)createIdDicReader(e);
+                    KeyValuePair<int, long> idd = createIdDicReader(e);
                     try
                     {
                         d.Add(idd.Key, idd.Value);
@@ -874,7 +869,7 @@ namespace Backup.Api
         /// Directory and file name are joined with Path.Combine. The result is used as both Path
         /// and Name.
         /// </summary>
-        private object createApiFile(IDataReader e)
+        private ApiFile createApiFile(IDataReader e)
         {
             string path = Path.Combine(e.GetString(e.GetOrdinal("directory")), e.GetString(e.GetOrdinal("file_name")));
             ApiFile file = new ApiFile();
@@ -887,11 +882,10 @@ namespace Backup.Api
             return file;
         }
 
-        private object createIdDicReader(IDataReader e)
+        private KeyValuePair<int, long> createIdDicReader(IDataReader e)
         {
             string path = Path.Combine(e.GetString(e.GetOrdinal("directory")), e.GetString(e.GetOrdinal("file_name")));
-            KeyValuePair<int, long> kp = new KeyValuePair<int, long>(path.GetHashCode(), e.GetInt64(e.GetOrdinal("file_id")));
-            return kp;
+            return new KeyValuePair<int, long>(path.GetHashCode(), e.GetInt64(e.GetOrdinal("file_id")));
         }
 
         #endregion
