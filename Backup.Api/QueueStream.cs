@@ -6,13 +6,13 @@ namespace Backup.Api {
     /// <summary>
     /// En WaitPool som kan indeholde alt.
     /// </summary>
-    /// <typeparam name="ValueType">Typen som queueen holder</typeparam>
-    public class QueueStream<ValueType> : IDisposable {
+    /// <typeparam name="T">Typen som queueen holder</typeparam>
+    public class QueueStream<T> : IDisposable {
 
         /// <summary>
         /// Indeholder queue værdierne
         /// </summary>
-        private Queue<ValueType> _queue=new Queue<ValueType>();
+        private Queue<T> _queue=new Queue<T>();
 
         /// <summary>
         /// Indeholder værdien om streamen er disposed.
@@ -22,7 +22,7 @@ namespace Backup.Api {
         /// <summary>
         /// Signal sættes når queuen ikke længere er tom og når  <see cref="Dispose()"/> kaldes.
         /// </summary>
-        private AutoResetEvent _mre=new AutoResetEvent(false);
+        private AutoResetEvent _signal=new AutoResetEvent(false);
 
         /// <summary>
         /// Sync isatedt for at locke this.
@@ -45,10 +45,10 @@ namespace Backup.Api {
         /// Tilføjer en værdi til queuen.
         /// </summary>
         /// <param name="value"></param>
-        public void Enqueue(ValueType value) {
+        public void Enqueue(T value) {
             lock(_enqueueSync) {
                 if(_queue.Count==0)
-                    _mre.Set();
+                    _signal.Set();
                 _queue.Enqueue(value);
             }
         }
@@ -57,7 +57,7 @@ namespace Backup.Api {
         /// Henter en værdi ud af queuen.
         /// </summary>
         /// <returns></returns>
-        private ValueType DoDequeue() {
+        private T DoDequeue() {
             return _queue.Dequeue();
         }
 
@@ -66,21 +66,21 @@ namespace Backup.Api {
         /// venter hvis der ikke er meere objekter i.
         /// </summary>
         /// <returns></returns>
-        private Boolean WaitDequeue(out ValueType e) {
+        private Boolean WaitDequeue(out T e) {
             Boolean rtn=true;
             Boolean doWait=false;
             lock(_enqueueSync) {
                 if(_queue.Count>0) {
                     e=DoDequeue();
                 } else {
-                    e=default(ValueType);
+                    e=default(T);
                     doWait=true;
                     rtn=false;
                 }
             }
             if(doWait && !_isDisposed) {
                 try {
-                    if(_mre.WaitOne() && !_isDisposed) {
+                    if(_signal.WaitOne() && !_isDisposed) {
                         rtn=WaitDequeue(out e);
                     }
                 } catch(ObjectDisposedException) {
@@ -94,13 +94,13 @@ namespace Backup.Api {
         /// </summary>
         /// <param name="item">værdien som hentet ud af queuen</param>
         /// <returns>Returnerer false hvis queuen ikke er aktiv længere</returns>
-        public Boolean Dequeue(out ValueType item) {
+        public Boolean Dequeue(out T item) {
             lock(_dequeueSync) {
                 if(!_isDisposed) {
                     return WaitDequeue(out item);
                 }
             }
-            item=default(ValueType);
+            item=default(T);
             return false;
         }
 
@@ -127,9 +127,9 @@ namespace Backup.Api {
         public void Dispose() {
             _isDisposed=true;
             lock(_enqueueSync) {
-                _mre.Set();
-                _mre.Close();
-                _mre.Dispose();
+                _signal.Set();
+                _signal.Close();
+                _signal.Dispose();
             }
         }
     }
