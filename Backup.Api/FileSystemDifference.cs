@@ -30,14 +30,14 @@ public class FileSystemDifference
 			set { backupFiles = value; }
 		}
 
-		private List<string> fileList;
+		private List<string> directories;
 		/// <summary>
-		/// List of files
+		/// List of directories
 		/// </summary>
 		public List<string> Directories
 		{
-			get { return fileList; }
-			set { fileList = value; }
+			get { return directories; }
+			set { directories = value; }
 		}
 
 
@@ -58,7 +58,6 @@ public class FileSystemDifference
 			List<string> allFiles = new List<string>();
 			Parallel.ForEach(Directories, dir => 
 			{ 
-				FileSystemHelper.GetAllFiles(dir);
 				lock (locker) allFiles.AddRange(FileSystemHelper.GetAllFiles(dir));
 			});	
 			Parallel.ForEach (Exceptions, regex =>
@@ -74,8 +73,8 @@ public class FileSystemDifference
             });        
 			
 			Result result = new Result();
-			foreach (string changed in allFiles.Join(BackupFiles, e => e, e => e.Path, (e, file) => new { a = e, b = file })
-			.Where(e => e.b.LastWriteTimeUtc < File.GetLastWriteTimeUtc(e.b.Path)).Select(e => e.a))
+			foreach (string changed in allFiles.Join(BackupFiles, e => e, e => e.Path, (e, file) => new { path = e, file })
+			.Where(e => e.file.LastWriteTimeUtc < File.GetLastWriteTimeUtc(e.file.Path)).Select(e => e.path))
 			{
 				result.Changes.Add(changed);
 			}
