@@ -41,7 +41,6 @@ namespace Backup
 
         private static void GetAllSubDirectories(string directory, List<string> res)
         {
-            var curr = res;
             var dirs = new string[0];
             try
             {
@@ -57,15 +56,15 @@ namespace Backup
                 {
                     // The same lock guards the shared list across all recursive parallel calls, so
                     // a folder is added and descended into at most once.
-                    added = curr.IndexOf(d) == -1;
+                    added = res.IndexOf(d) == -1;
                     if (added)
                     {
-                        curr.Add(d);
+                        res.Add(d);
                     }
                 }
                 if (added)
                 {
-                    GetAllSubDirectories(d, curr);
+                    GetAllSubDirectories(d, res);
                 }
             });
         }
